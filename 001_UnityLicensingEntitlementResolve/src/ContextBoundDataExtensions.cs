@@ -70,7 +70,7 @@ namespace Unity.Licensing.EntitlementResolver
                     // causes, namely pairwise-flipped disk serials on Windows and an empty value
                     // on macOS while binding 5 is set.
                     case "Legacy.MachineBinding2":
-                        if (PlatformHelper.IsWindows && contextValue != null && value == LegacyLicense.WindowsLegacyMachineBindings.FlipAndCodeBytes(contextValue))
+                        if (PlatformHelper.IsWindows && contextValue != null && value == EntitlementContext.LegacyLicense.WindowsLegacyMachineBindings.FlipAndCodeBytes(contextValue))
                             k_Log.Info($"Hard disk serials flipped pairwise: {value} vs. {contextValue}");
 
                         if(PlatformHelper.IsOSX && contextValue != null && contextValue.Length == 0 && requiredContext.TryGetValue("Legacy.MachineBinding5", out var machineBinding5ValueOnOSX) && machineBinding5ValueOnOSX.Length != 0)
@@ -150,7 +150,7 @@ namespace Unity.Licensing.EntitlementResolver
             if (!PlatformHelper.IsWindows)
                 return false;
 
-            var found = LegacyLicense.WindowsLegacyMachineBindings.MacAddressExists(macAddress);
+            var found = EntitlementContext.LegacyLicense.WindowsLegacyMachineBindings.MacAddressExists(macAddress);
             if (!found)
                 k_Log.Info("MAC address " + macAddress + " not found on system!");
             return PlatformHelper.IsWindows10OrGreater && found;

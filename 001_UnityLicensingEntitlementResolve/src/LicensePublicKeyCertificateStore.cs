@@ -74,6 +74,7 @@ namespace Unity.Licensing.EntitlementResolver
             // null and skipped.
             m_UnityPublicCertificate?.Dispose();
             m_LsoPublicLicenseCertificate?.Dispose();
+            m_LsoServerLicenseCertificate?.Dispose();
         }
         
         #endregion

@@ -32,9 +32,9 @@ namespace Unity.Licensing.EntitlementResolver.Package.Xml
                 xmlDocument.Load(ms);
             }
             
-            // Uses the default reference ID Terms; the certificate must have a private key, or
-            // SignXml throws.
-            xmlDocument.SignXml(signingCertificate);
+            // Signs the list under its own Id; the certificate must have a private key, or SignXml
+            // throws.
+            xmlDocument.SignXml(signingCertificate, packageAcl.Id);
             var fileValidator = new PackagesXmlSchemaValidator(signingCertificate);
             // Validation runs after signing so that the Signature element is checked too; a
             // failure throws before anything is written to stream.
