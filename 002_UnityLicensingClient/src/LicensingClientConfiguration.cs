@@ -12,6 +12,10 @@ namespace Unity.Licensing.Client
 
         private readonly IServicesConfiguration m_Configuration;
 
+        public LicensingClientConfiguration() : this(null)
+        {
+        }
+
         public LicensingClientConfiguration(IServicesConfiguration servicesConfiguration)
         {
             m_Configuration = servicesConfiguration;

@@ -23,7 +23,6 @@ using log4net.Repository.Hierarchy;
 using Unity.Licensing.Client.Audit;
 using Unity.Licensing.Client.Configuration;
 using Unity.Licensing.Client.Configuration.PathProviders;
-using Unity.Licensing.Client.Diagnostics;
 using Unity.Licensing.Client.Ipc;
 using Unity.Licensing.Client.Services;
 using Unity.Licensing.Client.Services.Helpers;
@@ -311,15 +310,22 @@ namespace Unity.Licensing.Client
 
                 var licensingServiceConfiguration = new LicensingServiceConfiguration(servicesConfiguration);
                 var replicationService = ReplicationServiceFactory(servicesConfiguration);
+                entitlementsResolver.Context = ContextProviderFactory(licensingServiceConfiguration);
                 // Both the orchestrator and the pipe server are disposed when this block ends,
                 // including on the early return when the server cannot start.
                 using (var orchestrator = LicensingOrchestratorFactory(licensingServiceConfiguration, replicationService, entitlementsResolver))
-                using (var pipeCommands = new NamedPipeServer(m_Options.NamedPipe, true))
+                using (var pipeCommands = new NamedPipeServer(m_Options.NamedPipe, true, orchestrator, servicesConfiguration))
                 {
                     var packageConfig = new PackageServiceConfiguration(servicesConfiguration);
                     var packageService = PackageServiceFactory(packageConfig);
                     // The enforcer uses the same package configuration object as the package
                     // service.
+                    if (await TryRunOptionCommandsAsync(entitlementsResolver, orchestrator, replicationService, packageService).ConfigureAwait(false))
+                        return;
+
+                    if (!orchestrator.TryInitialize(m_Options.LicenseFiles, out var initializeError))
+                        k_Log.Error(initializeError);
+
                     var packageEnforcer = new PackageEnforcer(packageService, entitlementsResolver, packageConfig);
 
                     var licensingCommandExecutor = new LicensingCommandExecutor(
@@ -506,7 +512,7 @@ namespace Unity.Licensing.Client
                     if (isLicenseValid.LicenseState == LicenseState.Invalid)
                         licensingCommandExecutor.SetServerHealthTransientStatus();
                     else
-                        packageEnforcer.TryStartOrRestartTimer();
+                        packageEnforcer.StartPeriodicUpdates();
                     // In the TRL state with the seat activation timeout enabled, the auto-shutdown
                     // timer is armed, so the client exits after the configured delay unless auto
                     // shutdown is disabled.
@@ -545,6 +551,73 @@ namespace Unity.Licensing.Client
                 k_Log.Error("Unhandled exception caught", ex);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Runs the one-shot options given on the command line; each prints its result or the
+        /// error it met. Returns false when none was given, so the pipe is served.
+        /// </summary>
+        private async Task<bool> TryRunOptionCommandsAsync(StatefulEntitlementResolver resolver, ILicensingOrchestrator orchestrator, IReplicationService replicationService, IPackageService packageService)
+        {
+            var options = m_Options;
+            try
+            {
+                if (options.ShowContext)
+                    DisplayContext(resolver.Context);
+
+                if (options.SyncEntitlements || options.ShowRemoteEntitlements)
+                {
+                    var synced = replicationService.TryInitialize(out var error) && await replicationService.Replicate().ConfigureAwait(false);
+                    m_Output.WriteLine(synced ? "Entitlements synced." : $"Entitlement sync failed. {error}");
+                }
+
+                if (options.ShowEntitlements || options.ShowAllEntitlements || options.ShowRemoteEntitlements)
+                    DisplayEntitlements(ResolverFactory(options.ShowRemoteEntitlements ? null : options.LicenseFiles), resolver.Context, !options.ShowEntitlements);
+
+                var licensingService = orchestrator.m_LicensingService;
+                if ((options.AcquireLicense || options.RenewLease != null || options.ReturnLease != null || options.ActivateSession || options.DestroySession) && !licensingService.TryInitialize(out var initializeError))
+                    m_Output.WriteLine($"Licensing service unavailable: {initializeError}");
+                else
+                {
+                    if (options.AccessToken != null)
+                        licensingService.TrySetupHttpClientAccessToken(options.AccessToken);
+                    if (options.AcquireLicense)
+                        DisplayLease("acquire", await licensingService.AcquireFloatingLease().ConfigureAwait(false));
+                    if (options.RenewLease != null)
+                        DisplayLease("renew", await licensingService.RenewFloatingLease(options.RenewLease).ConfigureAwait(false));
+                    if (options.ReturnLease != null)
+                        m_Output.WriteLine(await licensingService.ReleaseFloatingLease(options.ReturnLease).ConfigureAwait(false) ? "Floating lease returned." : "Floating lease return refused.");
+                    if (options.ActivateSession)
+                    {
+                        using var license = await licensingService.ActivateLicenseSession(options.Organization, options.SessionId ?? licensingService.GenerateSessionId().ToString()).ConfigureAwait(false);
+                        m_Output.WriteLine(license == null ? "License session activation refused." : new StreamReader(license).ReadToEnd());
+                    }
+                    if (options.DestroySession)
+                        m_Output.WriteLine(await licensingService.DestroyLicenseSession(options.SessionId).ConfigureAwait(false) ?? "License session destruction refused.");
+                }
+
+                if (options.PackagesDownloadACL)
+                {
+                    var downloaded = packageService.TryInitialize(out var error) ? await packageService.GetRemotePackageAccessControlList(CancellationToken.None, true).ConfigureAwait(false) : null;
+                    m_Output.WriteLine(downloaded == null ? $"Package access control list download failed. {error}" : $"Downloaded {downloaded.LicensedPackages.Count} licensed package(s).");
+                }
+
+                if (options.PackagesShowACL)
+                    foreach (var package in packageService.GetAllPackageAccessControlList()?.LicensedPackages ?? new List<EntitlementResolver.Package.Xml.Schema.LicensedPackage>())
+                        m_Output.WriteLine(package.Id);
+            }
+            catch (Exception e)
+            {
+                k_Log.Error("Command failed", e);
+                m_Output.WriteLine($"Error: {e.Message}");
+            }
+
+            return options.ShowContext || options.ShowEntitlements || options.ShowAllEntitlements || options.SyncEntitlements || options.ExecuteLicensingCommand || options.ExecutePackageCommand;
+        }
+
+        private void DisplayLease(string operation, Server.Shared.Contracts.LicenseLease lease)
+        {
+            m_Output.WriteLine(lease == null ? $"Floating lease {operation} refused." : $"Lease {lease.LeaseToken}: {lease.State}, expires {lease.ExpirationTime:u}");
         }
 
         /// <summary>

@@ -34,11 +34,19 @@ namespace Unity.Licensing.Platform
         }
 
         /// <summary>
+        /// True for the http and https schemes.
+        /// </summary>
+        public static bool IsHttpProtocol(this string scheme)
+        {
+            return scheme == Uri.UriSchemeHttp || scheme == Uri.UriSchemeHttps;
+        }
+
+        /// <summary>
         /// True when the value is an absolute http or https URL.
         /// </summary>
         public static bool TryGetValidServiceUrl(string value, out Uri uri)
         {
-            return Uri.TryCreate(value, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+            return Uri.TryCreate(value, UriKind.Absolute, out uri) && uri.Scheme.IsHttpProtocol();
         }
     }
 }

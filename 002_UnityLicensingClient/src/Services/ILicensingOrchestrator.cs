@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using Unity.Licensing.Client.Communication;
 using Unity.Licensing.Client.Services.Licensing;
+using Unity.Licensing.EntitlementResolver;
 using Unity.Licensing.EntitlementResolver.License;
 
 namespace Unity.Licensing.Client.Services
@@ -27,5 +28,9 @@ namespace Unity.Licensing.Client.Services
         /// string.
         /// </summary>
         bool TryReturnLicense(Guid sessionId);
+        bool HasLicensesConfigured();
+        bool HasStatefulResolver();
+        bool IsOnline();
+        bool HasTransientEntitlement();
     }
 }

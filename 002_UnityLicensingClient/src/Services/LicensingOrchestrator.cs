@@ -36,6 +36,28 @@ namespace Unity.Licensing.Client.Services
         public ILicensingService m_LicensingService { get; }
 
         /// <summary>
+        /// Patterns of the pipe's text commands (and names of their replies).
+        /// </summary>
+        public const string HelpCommand = "(?im)^help\\b.*";
+        public const string ActivateCommand = "(?im)^activate\\b.*";
+        public const string ReturnCommand = "(?im)^return\\b.*";
+        public const string EntitlementsCommand = "(?im)^entitlements\\b.*";
+        public const string ListFeatureGroupsCommand = "(?im)^features\\s+list$";
+        public const string FeaturesCommand = "(?im)^features\\b.*";
+        public const string MaterializeCommand = "(?im)^materialize\\b.*";
+        public const string ReplicateCommand = "(?im)^replicate\\b.*";
+        public const string ReleaseSeatsCommand = "(?im)^releaseseats$";
+        public const string ConfigCommand = "(?im)^config\\b.*";
+        public const string HealthCommand = "(?im)^health$";
+        public const string ExitCommand = "(?im)^exit$";
+        public const string DisableAutoShutdownCommand = "(?im)^disable-auto-shutdown$";
+
+        public bool HasLicensesConfigured() => m_OrganizationLicenses.Count > 0 || (m_LicenseFileSource?.Invoke().Any(System.IO.File.Exists) ?? false);
+        public bool HasStatefulResolver() => m_ResolverContainer.Resolver?.HasEntitlementGroups() ?? false;
+        public bool IsOnline() => m_RemoteLicensingEnabled;
+        public bool HasTransientEntitlement() => m_TrackedLeasesByToken.Values.Any(trackedLease => trackedLease.IsActive);
+
+        /// <summary>
         /// Invoked after each resolver swap, inside the resolver lock; the constructor appends the
         /// expired file cleanup, so handlers added later run after it.
         /// </summary>

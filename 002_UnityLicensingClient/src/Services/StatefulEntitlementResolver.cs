@@ -14,6 +14,16 @@ namespace Unity.Licensing.Client.Services
 
         private StatefulEntitlementResolver() { }
 
+        /// <summary>
+        /// Builds the shared state with a resolver over the default license files and makes it the
+        /// Instance that the other services read.
+        /// </summary>
+        public StatefulEntitlementResolver(ResolverFactory resolverFactory)
+        {
+            Resolver = resolverFactory(null);
+            s_Instance = this;
+        }
+
         public static StatefulEntitlementResolver Instance => s_Instance ?? (s_Instance = new StatefulEntitlementResolver());
 
         public IContextProvider Context { get; set; }

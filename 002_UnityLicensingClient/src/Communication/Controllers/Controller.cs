@@ -10,5 +10,6 @@ namespace Unity.Licensing.Client.Communication.Controllers
         where TMessage : Message
     {
         public abstract Response HandleRequest(TMessage request);
+        Response IController.HandleRequest(Message request) => HandleRequest((TMessage)request);
     }
 }

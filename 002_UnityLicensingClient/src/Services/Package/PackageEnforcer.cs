@@ -47,6 +47,14 @@ namespace Unity.Licensing.Client.Services.Package
         }
 
         /// <summary>
+        /// Also hands the enforcer on to the shared resolver state.
+        /// </summary>
+        public PackageEnforcer(IPackageService packageService, StatefulEntitlementResolver resolver, PackageServiceConfiguration packageServiceConfiguration) : this(packageService, packageServiceConfiguration)
+        {
+            resolver.PackageEnforcer = this;
+        }
+
+        /// <summary>
         /// Stops the timer first so no update runs against the service or lock while they are being
         /// disposed. The enforcer also disposes the package service it was given.
         /// </summary>

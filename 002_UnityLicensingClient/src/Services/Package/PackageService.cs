@@ -107,6 +107,8 @@ namespace Unity.Licensing.Client.Services.Package
             // GetManifestResourceStream gives null when no resource has that name. The stream is
             // disposed after the reader returns.
             using var stream = assembly.GetManifestResourceStream(m_BundledPackageAclResourceName);
+            if (stream == null)
+                return null;
             return m_PackagesXmlReader.Read(stream);
         }
 
