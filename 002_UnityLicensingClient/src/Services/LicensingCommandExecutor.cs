@@ -209,8 +209,7 @@ namespace Unity.Licensing.Client.Services
         private static IEnumerable<IEntitlementGroup> GetValidGroups()
         {
             var state = StatefulEntitlementResolver.Instance;
-            return (state.Resolver?.GetAllEntitlementGroupsValidInContext(state.Context) ?? Enumerable.Empty<IEntitlementGroup>())
-                .Where(group => group.IsValidAt(DateTime.UtcNow));
+            return state.GetEntitlementGroupsValidNow(state.Context);
         }
     }
 }

@@ -269,7 +269,7 @@ namespace Unity.Licensing.Client.Services
         {
             // A lease in error or returned state does not count, so a failed renewal leads to a
             // fresh acquisition on the next handshake.
-            var hasActiveLease = m_TrackedLeasesByToken.Values.Any(trackedLease => trackedLease.IsActive);
+            var hasActiveLease = HasTransientEntitlement();
 
             if (m_RemoteLicensingEnabled && !hasActiveLease)
             {

@@ -4,13 +4,11 @@
  * project, license session), which win where set. With EntitlementIds given, only those of them
  * that are granted are returned.
  */
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using Unity.Licensing.Client.Services;
 using Unity.Licensing.EntitlementContext;
-using Unity.Licensing.EntitlementResolver;
 using Unity.Licensing.Ipc.Messages;
 
 namespace Unity.Licensing.Client.Communication.Controllers
@@ -28,8 +26,7 @@ namespace Unity.Licensing.Client.Communication.Controllers
         {
             var state = StatefulEntitlementResolver.Instance;
             var context = new ClientContextProvider(m_PipeContext, state.Context);
-            var granted = (state.Resolver?.GetAllEntitlementGroupsValidInContext(context) ?? Enumerable.Empty<IEntitlementGroup>())
-                .Where(group => group.IsValidAt(DateTime.UtcNow))
+            var granted = state.GetEntitlementGroupsValidNow(context)
                 .SelectMany(group => group.Entitlements)
                 .Select(entitlement => entitlement.Identifier)
                 .Where(id => request.EntitlementIds == null || request.EntitlementIds.Contains(id))
