@@ -60,8 +60,8 @@ namespace Unity.Licensing.EntitlementResolver
             {
                 stream.CopyTo(ms);
                 // The bytes are copied into memory first because the certificate is constructed
-                // from a byte array rather than a stream.
-                return new X509Certificate2(ms.GetBuffer(), password);
+                // from a byte array rather than a stream; ToArray holds only the bytes written.
+                return new X509Certificate2(ms.ToArray(), password);
             }
         }
         
