@@ -1,7 +1,7 @@
 // A stand-in for the licensing server and the services-configuration server, which can't be had
 // here. It is not the real server: it serves the remote services configuration JSON from a file
-// and refuses every floating lease, license session and entitlement sync request with a
-// problem+json error, so every licensing check in the client stays in force.
+// at /config/<environment> and refuses every floating lease, license session and entitlement sync
+// request with a problem+json error, so every licensing check in the client stays in force.
 //
 // Run: dotnet run stubs/LicensingServerStandIn.cs -- [port] [remote configuration file]
 // (defaults: 5127 and stubs/remote-services-config.json)
@@ -26,7 +26,7 @@ while (true)
     Console.WriteLine($"{request.HttpMethod} {path}");
 
     var (status, type, body) =
-        request.HttpMethod == "GET" && path.StartsWith("/config/")
+        request.HttpMethod == "GET" && path.StartsWith("/config/") && !path.Substring("/config/".Length).Contains('/')
             ? (200, "application/json", File.ReadAllText(configFile))
         : path.StartsWith("/v1/floating-leases") || path.StartsWith("/v1/license-sessions") || path.EndsWith("/license/sync")
             ? Problem(403, "Refused by the licensing server stand-in", $"{request.HttpMethod} {path}: this stand-in grants no lease, session or entitlement.")

@@ -99,17 +99,17 @@ namespace Unity.Licensing.Client
         }
 
         /// <summary>
-        /// A null count sends the whole buffer; a 64-byte buffer, for example, writes 64 bytes from
-        /// index 0.
+        /// A null count sends the rest of the buffer from offset; a 64-byte buffer, for example,
+        /// writes 64 bytes from index 0.
         /// </summary>
         public void SendResponse(byte[] responseBuffer, int offset = 0, int? count = null)
         {
-            Write(responseBuffer, 0, count ?? responseBuffer.Length);
+            Write(responseBuffer, offset, count ?? responseBuffer.Length - offset);
         }
 
         private void Write(byte[] buffer, int index, int length)
         {
-            var bytesWritten = length - index;
+            var bytesWritten = length;
             // The IsDebugEnabled guard skips building the message string when debug logging is
             // off.
             if (m_Log.IsDebugEnabled) m_Log.Debug($"Sending {bytesWritten} bytes to client ...");

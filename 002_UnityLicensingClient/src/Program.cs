@@ -432,7 +432,7 @@ namespace Unity.Licensing.Client
                     // any case.
                     pipeCommands.RegisterCommand("(?im)^releaseseats$", (text) =>
                     {
-                        var writer = licensingCommandExecutor.CreateResponseCommand(LicensingOrchestrator.HelpCommand);
+                        var writer = licensingCommandExecutor.CreateResponseCommand(LicensingOrchestrator.ReleaseSeatsCommand);
                         licensingCommandExecutor.ExecuteReleaseSeatsCommand(writer);
                         return writer.ToString();
                     });

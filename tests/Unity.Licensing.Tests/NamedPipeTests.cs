@@ -22,6 +22,31 @@ namespace Unity.Licensing.Tests
             m_Client = client;
         }
 
+        class SliceHandler : Unity.Licensing.Client.PipeHandler
+        {
+            public SliceHandler(Stream stream) : base(stream)
+            {
+            }
+
+            protected override void OnDisconnect()
+            {
+            }
+
+            public override void HandleRequest(byte[] messageBytes)
+            {
+            }
+        }
+
+        [Fact]
+        public void SendResponse_FramesTheBytesFromTheOffset()
+        {
+            var stream = new MemoryStream();
+            var handler = new SliceHandler(stream);
+            handler.SendResponse(new byte[] { 1, 2, 3, 4 }, 1, 2);
+            handler.SendResponse(new byte[] { 1, 2, 3, 4 }, 3);
+            Assert.Equal(new byte[] { 2, 0, 0, 0, 2, 3, 1, 0, 0, 0, 4 }, stream.ToArray());
+        }
+
         [Fact]
         public void NamedPipe_AnswersCommandsAndApiRequestsUntilExit()
         {

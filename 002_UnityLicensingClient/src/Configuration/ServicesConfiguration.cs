@@ -234,9 +234,9 @@ namespace Unity.Licensing.Client.Configuration
 
             internal static bool TryDownloadRemoteConfiguration(Uri serviceConfigBaseUri, out JObject remoteJsonConfiguration)
             {
-                // The scheme and host come from the base URI. The path is the base path followed
-                // by a slash and the current environment name.
-                var configUri = new Uri(serviceConfigBaseUri, serviceConfigBaseUri.AbsolutePath + "/" + PlatformHelper.CurrentEnvironment);
+                // The scheme and host come from the base URI. The path is the base path without
+                // its trailing slash, followed by a slash and the current environment name.
+                var configUri = new Uri(serviceConfigBaseUri, serviceConfigBaseUri.AbsolutePath.TrimEnd('/') + "/" + PlatformHelper.CurrentEnvironment);
                 
                 try
                 {

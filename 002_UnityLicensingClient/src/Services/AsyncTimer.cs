@@ -7,6 +7,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using log4net;
 
 namespace Unity.Licensing.Client.Services
 {
@@ -15,6 +16,8 @@ namespace Unity.Licensing.Client.Services
     /// </summary>
     public sealed class AsyncTimer : IDisposable
     {
+        private static readonly ILog k_Log = LogManager.GetLogger(typeof(AsyncTimer));
+
         /// <summary>
         /// Returning this value from the callback tell the timer to stop.
         /// </summary>
@@ -50,6 +53,7 @@ namespace Unity.Licensing.Client.Services
         /// </summary>
         public void Start(TimeSpan? firstRunDelay = null)
         {
+            CancellationToken cancelToken;
             lock (m_TimerStateLock)
             {
                 if (m_State == TimerState.Disposed)
@@ -63,15 +67,22 @@ namespace Unity.Licensing.Client.Services
                 }
 
                 m_State = TimerState.Started;
+                // The token source is created under the lock, so a Stop or Restart that follows
+                // always cancels the source of this start's loop.
+                m_CancellationTokenSource = new CancellationTokenSource();
+                cancelToken = m_CancellationTokenSource.Token;
             }
 
-            // The token source is created outside the lock, after the state has already become
-            // Started.
-            m_CancellationTokenSource = new CancellationTokenSource();
-            var cancelToken = m_CancellationTokenSource.Token;
-
-            // Not awaited: Start returns at once and the loop runs in the background.
-            Task.Run(() => ExecuteTimerLoop(cancelToken));
+            // Not awaited: Start returns at once and the loop runs in the background. A callback
+            // that throws ends the loop; unless Stop or Restart cancelled it, the failure is
+            // logged and the timer marked Stopped.
+            Task.Run(() => ExecuteTimerLoop(cancelToken)).ContinueWith(loop =>
+            {
+                if (cancelToken.IsCancellationRequested)
+                    return;
+                k_Log.Error("Timer callback failed, the timer is stopped", loop.Exception);
+                MarkStopped(cancelToken);
+            }, TaskContinuationOptions.NotOnRanToCompletion);
             
             async Task ExecuteTimerLoop(CancellationToken cancelToken)
             {
@@ -88,7 +99,7 @@ namespace Unity.Licensing.Client.Services
 
                     if (delay == Never)
                     {
-                        m_State = TimerState.Stopped;
+                        MarkStopped(cancelToken);
                         return;
                     }
 
@@ -96,6 +107,19 @@ namespace Unity.Licensing.Client.Services
                     // canceled instead of calling the handler again.
                     await Task.Delay(delay, cancelToken);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Marks the timer Stopped when the loop of this token ends by itself; a loop already
+        /// cancelled by Stop, Restart or Dispose leaves the state that call set.
+        /// </summary>
+        private void MarkStopped(CancellationToken cancelToken)
+        {
+            lock (m_TimerStateLock)
+            {
+                if (!cancelToken.IsCancellationRequested)
+                    m_State = TimerState.Stopped;
             }
         }
 

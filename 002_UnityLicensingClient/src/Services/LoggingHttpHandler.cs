@@ -86,11 +86,12 @@ namespace Unity.Licensing.Client.Services
                 var responseJsonString = await response.Content.ReadAsStringAsync();
                 try
                 {
-                    // Malformed JSON is ignored, and the caller uses the default format.
+                    // Malformed JSON is ignored, and the caller uses the default format; an empty
+                    // or null body deserializes to null and is ignored the same way.
                     var problem = JsonConvert.DeserializeObject<ProblemDetails>(responseJsonString);
                     // Both Title and Detail must be present; a body with only one of them is not
                     // used.
-                    if (!string.IsNullOrWhiteSpace(problem.Title) && !string.IsNullOrWhiteSpace(problem.Detail))
+                    if (problem != null && !string.IsNullOrWhiteSpace(problem.Title) && !string.IsNullOrWhiteSpace(problem.Detail))
                     {
                         return $"[{response.StatusCode} | [Problem detail: Title: {problem.Title}, Detail: {problem.Detail}]]";
                     }

@@ -197,10 +197,11 @@ namespace Unity.Licensing.Client.Services.Replication
                         throw new IOException($"Zip archive entry {entry.FullName} resolves to a path outside of {destination}");
                     }
 
-                    // If File name is empty (directory), create it
-                    if (entry.Name == string.Empty && !Directory.Exists(entryFullPath))
+                    // If File name is empty (directory), create it unless an earlier sync did
+                    if (entry.Name == string.Empty)
                     {
-                        Directory.CreateDirectory(entryFullPath);
+                        if (!Directory.Exists(entryFullPath))
+                            Directory.CreateDirectory(entryFullPath);
                     }
                     else
                     {
