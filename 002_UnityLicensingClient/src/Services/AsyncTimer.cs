@@ -78,10 +78,8 @@ namespace Unity.Licensing.Client.Services
             // logged and the timer marked Stopped.
             Task.Run(() => ExecuteTimerLoop(cancelToken)).ContinueWith(loop =>
             {
-                if (cancelToken.IsCancellationRequested)
-                    return;
-                k_Log.Error("Timer callback failed, the timer is stopped", loop.Exception);
-                MarkStopped(cancelToken);
+                if (MarkStopped(cancelToken))
+                    k_Log.Error("Timer callback failed, the timer is stopped", loop.Exception);
             }, TaskContinuationOptions.NotOnRanToCompletion);
             
             async Task ExecuteTimerLoop(CancellationToken cancelToken)
@@ -111,15 +109,17 @@ namespace Unity.Licensing.Client.Services
         }
 
         /// <summary>
-        /// Marks the timer Stopped when the loop of this token ends by itself; a loop already
-        /// cancelled by Stop, Restart or Dispose leaves the state that call set.
+        /// Marks the timer Stopped when the loop of this token ends by itself, and says whether it
+        /// did; a loop already cancelled by Stop, Restart or Dispose leaves the state that call set.
         /// </summary>
-        private void MarkStopped(CancellationToken cancelToken)
+        private bool MarkStopped(CancellationToken cancelToken)
         {
             lock (m_TimerStateLock)
             {
-                if (!cancelToken.IsCancellationRequested)
-                    m_State = TimerState.Stopped;
+                if (cancelToken.IsCancellationRequested)
+                    return false;
+                m_State = TimerState.Stopped;
+                return true;
             }
         }
 

@@ -197,11 +197,11 @@ namespace Unity.Licensing.Client.Services.Replication
                         throw new IOException($"Zip archive entry {entry.FullName} resolves to a path outside of {destination}");
                     }
 
-                    // If File name is empty (directory), create it unless an earlier sync did
+                    // If File name is empty (directory), create it; one left by an earlier sync
+                    // stays as it is
                     if (entry.Name == string.Empty)
                     {
-                        if (!Directory.Exists(entryFullPath))
-                            Directory.CreateDirectory(entryFullPath);
+                        Directory.CreateDirectory(entryFullPath);
                     }
                     else
                     {
