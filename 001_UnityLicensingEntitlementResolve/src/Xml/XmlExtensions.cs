@@ -83,7 +83,7 @@ namespace Unity.Licensing.EntitlementResolver.Xml
             //Optionally add the public key as a KeyInfoClause, so that it can be presented when this document is validated. 
             //This is not recommended unless you have a very good reason to do this, because when validating against this signature, any changes to the public certificate will cause a validation failure. This will make it impossible to tighten security in the future.
             if (includePublicKey)
-                signedXml.KeyInfo.AddClause((KeyInfoClause)new KeyInfoX509Data(certificate, X509IncludeOption.EndCertOnly));
+                signedXml.KeyInfo.AddClause(new KeyInfoX509Data(certificate, X509IncludeOption.EndCertOnly));
 
             // Returns a standalone element holding SignedInfo, SignatureValue and any KeyInfo; the
             // caller decides where to attach it.
@@ -139,7 +139,7 @@ namespace Unity.Licensing.EntitlementResolver.Xml
                     // The window is inclusive at both ends and is compared with the current UTC
                     // time.
                     if (delegation.DelegationStart > utcTime || utcTime > delegation.DelegationEnd)
-                        throw new InvalidDataException($"Invalid {nameof (SigningDelegation)}: outside of delegation period (DelegationStart: {delegation.DelegationStart:u} - DelegationEnd: {delegation.DelegationEnd:u})");
+                        throw new InvalidDataException($"Invalid {nameof(SigningDelegation)}: outside of delegation period (DelegationStart: {delegation.DelegationStart:u} - DelegationEnd: {delegation.DelegationEnd:u})");
 
                     var delegatedKey = delegation.DelegatedKey;
                     if (string.IsNullOrWhiteSpace(delegatedKey))
@@ -202,8 +202,8 @@ namespace Unity.Licensing.EntitlementResolver.Xml
             // Only direct children of the root element are checked, and by qualified name, so a
             // prefixed ds:Signature or a nested Signature is not found.
             if (xmlDoc?.DocumentElement != null)
-                foreach (var nodeObj in xmlDoc.DocumentElement.ChildNodes)
-                    if (((XmlNode) nodeObj).Name == "Signature")
+                foreach (XmlNode node in xmlDoc.DocumentElement.ChildNodes)
+                    if (node.Name == "Signature")
                         return true;
 
             return false;
@@ -248,13 +248,13 @@ namespace Unity.Licensing.EntitlementResolver.Xml
             }
             catch (Exception e)
             {
-                delegation.Error = $"An error occured while deserializing the {typeof (SigningDelegation).Name}: {e}";
+                delegation.Error = $"An error occured while deserializing the {nameof(SigningDelegation)}: {e}";
                 return false;
             }
 
             if (delegation.Delegation == null)
             {
-                delegation.Error = $"Unable to deserialize {typeof (SigningDelegation).Name}";
+                delegation.Error = $"Unable to deserialize {nameof(SigningDelegation)}";
                 return false;
             }
 

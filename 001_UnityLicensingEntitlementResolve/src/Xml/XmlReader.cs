@@ -18,7 +18,7 @@ namespace Unity.Licensing.EntitlementResolver.Xml
     public class XmlReader<T> where T: class
     {
         readonly XmlSchemaValidator m_Validator;
-        readonly string m_xmlTagName;
+        readonly string m_XmlTagName;
 
         /// <summary>
         /// Creates the an instance of the reader. Only create one reader per type that shares the same validation mechanisms. Multiple instances shouldn't be needed.
@@ -27,7 +27,7 @@ namespace Unity.Licensing.EntitlementResolver.Xml
         /// <param name="xmlTagName">The xml file tag name to look for when deserializing the object.</param>
         public XmlReader(XmlSchemaValidator validator, string xmlTagName)
         {
-            m_xmlTagName = xmlTagName;
+            m_XmlTagName = xmlTagName;
             m_Validator = validator;
         }
 
@@ -63,8 +63,8 @@ namespace Unity.Licensing.EntitlementResolver.Xml
                 m_Validator.ValidateSignature(licenseDocument);
 
             // Single throws when the tag is absent or appears more than once, so exactly one
-            // element must carry m_xmlTagName.
-            return licenseDocument.ParseTag<T>(m_xmlTagName).Single();
+            // element must carry m_XmlTagName.
+            return licenseDocument.ParseTag<T>(m_XmlTagName).Single();
         }
     }
 }

@@ -30,7 +30,7 @@ namespace Unity.Licensing.EntitlementResolver.Package.Xml
             var nodes = xmlDoc.GetElementsByTagName("PackageAccessControlList").Cast<XmlElement>().ToList();
             if (nodes.Count != 1)
             {
-                errorMessage = $"Expected 1 {"PackageAccessControlList"} tag in xml but found {nodes.Count}";
+                errorMessage = $"Expected 1 PackageAccessControlList tag in xml but found {nodes.Count}";
                 return false;
             }
 
@@ -39,7 +39,7 @@ namespace Unity.Licensing.EntitlementResolver.Package.Xml
             var packageLicenses = nodes.Single().GetElementsByTagName("LicensedPackages").Cast<XmlElement>().ToList();
             if (packageLicenses.Count != 1)
             {
-                errorMessage = $"Expected 1 {"LicensedPackages"} tag inside {"PackageAccessControlList"} but found {packageLicenses.Count}";
+                errorMessage = $"Expected 1 LicensedPackages tag inside PackageAccessControlList but found {packageLicenses.Count}";
                 return false;
             }
 
