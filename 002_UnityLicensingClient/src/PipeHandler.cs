@@ -109,14 +109,13 @@ namespace Unity.Licensing.Client
 
         private void Write(byte[] buffer, int index, int length)
         {
-            var bytesWritten = length;
             // The IsDebugEnabled guard skips building the message string when debug logging is
             // off.
-            if (m_Log.IsDebugEnabled) m_Log.Debug($"Sending {bytesWritten} bytes to client ...");
+            if (m_Log.IsDebugEnabled) m_Log.Debug($"Sending {length} bytes to client ...");
 
             m_MessageWriter.WriteMessage(buffer, index, length);
 
-            if (m_Log.IsDebugEnabled) m_Log.Debug($"{bytesWritten} bytes sent to client ");
+            if (m_Log.IsDebugEnabled) m_Log.Debug($"{length} bytes sent to client ");
         }
         
         /// <summary>

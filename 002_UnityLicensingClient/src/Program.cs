@@ -271,9 +271,9 @@ namespace Unity.Licensing.Client
 
             // The XML reader is given a validator built from the Unity public certificate in the
             // registered store.
-            var xmlSchemaValidatorDecorator = new PackagesXmlSchemaValidator(ServiceLocator.GetService<ILicensePublicKeyCertificateStore>().UnityPublicCertificate);
+            var xmlSchemaValidator = new PackagesXmlSchemaValidator(ServiceLocator.GetService<ILicensePublicKeyCertificateStore>().UnityPublicCertificate);
 
-            var xmlReader = new PackagesXmlReader(xmlSchemaValidatorDecorator);
+            var xmlReader = new PackagesXmlReader(xmlSchemaValidator);
 
             return new PackageService(packageConfig, httpClient, xmlReader);
         }
@@ -338,12 +338,12 @@ namespace Unity.Licensing.Client
                     );
 
                     // Register commands known to the server.
-                    pipeCommands.RegisterCommand(LicensingOrchestrator.HelpCommand, (text) =>
+                    pipeCommands.RegisterCommand(LicensingOrchestrator.HelpCommand, (request) =>
                     {
                         // Each handler builds a response writer, lets the executor fill it and
                         // returns its text as the pipe reply.
                         var writer = licensingCommandExecutor.CreateResponseCommand(LicensingOrchestrator.HelpCommand);
-                        licensingCommandExecutor.ExecuteOHelpCommand(text, writer);
+                        licensingCommandExecutor.ExecuteHelpCommand(request, writer);
                         return writer.ToString();
                     });
 
@@ -376,14 +376,14 @@ namespace Unity.Licensing.Client
                         return null;
                     });
 
-                    pipeCommands.RegisterCommandAsync("(?im)^(entitlements|features).*", async (text) =>
+                    pipeCommands.RegisterCommandAsync("(?im)^(entitlements|features).*", async (request) =>
                     {
                         // This default writer is returned unchanged when the message is none of
                         // the three types below.
                         var responseCommand = licensingCommandExecutor.CreateResponseCommand(LicensingOrchestrator.EntitlementsCommand);
 
                         // The first case whose type matches wins.
-                        switch (text)
+                        switch (request)
                         {
                             case EntitlementsCommand entitlementsCommand:
                                 responseCommand = licensingCommandExecutor.CreateResponseCommand(LicensingOrchestrator.EntitlementsCommand);
@@ -403,25 +403,25 @@ namespace Unity.Licensing.Client
                     });
                     // \b requires the word to end after "materialize", so a longer word that
                     // starts with it does not match.
-                    pipeCommands.RegisterCommandAsync("(?im)^materialize\\b.*", async text =>
+                    pipeCommands.RegisterCommandAsync("(?im)^materialize\\b.*", async request =>
                     {
                         var command = licensingCommandExecutor.CreateResponseCommand(LicensingOrchestrator.MaterializeCommand);
 
                         // A direct cast: a message that is not a MaterializeCommand throws
                         // InvalidCastException inside the handler, as in the replicate and config
                         // handlers.
-                        var materializeCommand = (MaterializeCommand)text;
+                        var materializeCommand = (MaterializeCommand)request;
 
                         await licensingCommandExecutor.ExecuteMaterializeCommand(materializeCommand, command).ConfigureAwait(false);
 
                         return command.ToString();
                     });
 
-                    pipeCommands.RegisterCommandAsync("(?im)^replicate\\b.*", async text =>
+                    pipeCommands.RegisterCommandAsync("(?im)^replicate\\b.*", async request =>
                     {
                         var command = licensingCommandExecutor.CreateResponseCommand(LicensingOrchestrator.ReplicateCommand);
 
-                        var replicateCommand = (ReplicateCommand)text;
+                        var replicateCommand = (ReplicateCommand)request;
 
                         await licensingCommandExecutor.ExecuteReplicateCommand(replicateCommand, command).ConfigureAwait(false);
 
@@ -430,16 +430,16 @@ namespace Unity.Licensing.Client
 
                     // With the m flag, ^ and $ require a line that is exactly "releaseseats", in
                     // any case.
-                    pipeCommands.RegisterCommand("(?im)^releaseseats$", (text) =>
+                    pipeCommands.RegisterCommand("(?im)^releaseseats$", (request) =>
                     {
                         var writer = licensingCommandExecutor.CreateResponseCommand(LicensingOrchestrator.ReleaseSeatsCommand);
                         licensingCommandExecutor.ExecuteReleaseSeatsCommand(writer);
                         return writer.ToString();
                     });
 
-                    pipeCommands.RegisterCommand("(?im)^config\\b.*", (text) =>
+                    pipeCommands.RegisterCommand("(?im)^config\\b.*", (request) =>
                     {
-                        var configCommand = (ConfigCommand)text;
+                        var configCommand = (ConfigCommand)request;
 
                         var command = licensingCommandExecutor.CreateResponseCommand(LicensingOrchestrator.ConfigCommand);
                         licensingCommandExecutor.ExecuteConfigCommand(configCommand, command);
@@ -467,14 +467,14 @@ namespace Unity.Licensing.Client
                     };
 
                     // Always answers "transient", whatever the license state.
-                    pipeCommands.RegisterCommand(LicensingOrchestrator.HealthCommand, (text) =>
+                    pipeCommands.RegisterCommand(LicensingOrchestrator.HealthCommand, (request) =>
                     {
                         var healthCommand = licensingCommandExecutor.CreateResponseCommand(LicensingOrchestrator.HealthCommand);
                         healthCommand.Result = "transient";
                         return healthCommand.ToString();
                     });
 
-                    pipeCommands.RegisterCommand(LicensingOrchestrator.ExitCommand, (text) =>
+                    pipeCommands.RegisterCommand(LicensingOrchestrator.ExitCommand, (request) =>
                     {
                         // Only flags the request, so the reply is sent first; the wait loop
                         // notices the flag on its next check.
@@ -484,7 +484,7 @@ namespace Unity.Licensing.Client
                         return responseCommand.ToString();
                     });
 
-                    pipeCommands.RegisterCommand(LicensingOrchestrator.DisableAutoShutdownCommand, (text) =>
+                    pipeCommands.RegisterCommand(LicensingOrchestrator.DisableAutoShutdownCommand, (request) =>
                     {
                         // Affects only later TryStartExitTimer calls; it does not stop an exit
                         // timer that is already running.
@@ -506,17 +506,17 @@ namespace Unity.Licensing.Client
 
                     // Folds whether licenses are configured, whether the resolver is stateful, the
                     // online status and any transient entitlement into one license state.
-                    var isLicenseValid = await LicensingClientHelper.CheckLicenseAndResolverState(orchestrator.HasLicensesConfigured(), orchestrator.HasStatefulResolver(), orchestrator.IsOnline(), orchestrator.HasTransientEntitlement()).ConfigureAwait(false);
+                    var licenseCheck = await LicensingClientHelper.CheckLicenseAndResolverState(orchestrator.HasLicensesConfigured(), orchestrator.HasStatefulResolver(), orchestrator.IsOnline(), orchestrator.HasTransientEntitlement()).ConfigureAwait(false);
                     // An invalid state marks server health as transient; any other state starts or
                     // restarts the package enforcer timer.
-                    if (isLicenseValid.LicenseState == LicenseState.Invalid)
+                    if (licenseCheck.LicenseState == LicenseState.Invalid)
                         licensingCommandExecutor.SetServerHealthTransientStatus();
                     else
                         packageEnforcer.StartPeriodicUpdates();
                     // In the TRL state with the seat activation timeout enabled, the auto-shutdown
                     // timer is armed, so the client exits after the configured delay unless auto
                     // shutdown is disabled.
-                    if (isLicenseValid.LicenseState == LicenseState.TRL)
+                    if (licenseCheck.LicenseState == LicenseState.TRL)
                     {
                         var trlSeatActivationTimeoutConfiguration = licensingCommandExecutor.TrlSeatActivationTimeoutConfiguration;
                         if (trlSeatActivationTimeoutConfiguration.Enabled)
@@ -574,7 +574,7 @@ namespace Unity.Licensing.Client
                 if (options.ShowEntitlements || options.ShowAllEntitlements || options.ShowRemoteEntitlements)
                     DisplayEntitlements(ResolverFactory(options.ShowRemoteEntitlements ? null : options.LicenseFiles), resolver.Context, !options.ShowEntitlements);
 
-                var licensingService = orchestrator.m_LicensingService;
+                var licensingService = orchestrator.LicensingService;
                 if ((options.AcquireLicense || options.RenewLease != null || options.ReturnLease != null || options.ActivateSession || options.DestroySession) && !licensingService.TryInitialize(out var initializeError))
                     m_Output.WriteLine($"Licensing service unavailable: {initializeError}");
                 else

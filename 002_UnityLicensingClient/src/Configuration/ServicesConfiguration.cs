@@ -167,8 +167,8 @@ namespace Unity.Licensing.Client.Configuration
             // The download and the file reads run before any lock is taken, so readers keep using
             // the old values during a download that can take up to a second. The disposal check is
             // repeated after them because Dispose may run meanwhile and dispose the lock.
-            var localJsonConfiguration = ServiceConfigurationLoader.LoadLocalConfiguration(out var remoteConfigherachyUri);
-            var remoteJsonConfiguration = ServiceConfigurationLoader.LoadRemoteConfiguration(remoteConfigherachyUri);
+            var localJsonConfiguration = ServiceConfigurationLoader.LoadLocalConfiguration(out var servicesConfigBaseUri);
+            var remoteJsonConfiguration = ServiceConfigurationLoader.LoadRemoteConfiguration(servicesConfigBaseUri);
 
             if (m_IsDisposed)
                 return;

@@ -67,9 +67,7 @@ namespace Unity.Licensing.Client.Services
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                 machineBinding = new OSXLegacyMachineBindings();
 
-            var legacyMachineBindingsContextProvider = new LegacyMachineBindingsContextProvider(machineBinding);
-
-            return legacyMachineBindingsContextProvider;
+            return new LegacyMachineBindingsContextProvider(machineBinding);
         }
     }
 }

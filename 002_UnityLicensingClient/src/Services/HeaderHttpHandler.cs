@@ -18,12 +18,12 @@ namespace Unity.Licensing.Client.Services
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            // Item1 is the token; the timestamp is not used here.
-            request.Headers.Add("Authorization", "Bearer " + TokenInfo.Item1);
+            // Only the token is sent; the timestamp is not used here.
+            request.Headers.Add("Authorization", "Bearer " + TokenInfo.Token);
             return await base.SendAsync(request, cancellationToken);
         }
 
-        private static Object s_Lock = new Object();
+        private static object s_Lock = new object();
 
         /// <summary>
         /// The token and its UTC timestamp are stored as one tuple and read or written under

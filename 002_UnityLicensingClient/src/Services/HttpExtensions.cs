@@ -26,14 +26,10 @@ namespace Unity.Licensing.Client.Services
 
         public static HttpContent CreateJsonRequestContent<TRequest>(TRequest request)
         {
-            var currentSettings = k_JsonSettings;
-
-            var requestContent = new StringContent(
-                content: JsonConvert.SerializeObject(request, currentSettings),
+            return new StringContent(
+                content: JsonConvert.SerializeObject(request, k_JsonSettings),
                 encoding: Encoding.UTF8,
                 mediaType: k_ApplicationJsonContentType);
-
-            return requestContent;
         }
 
         public static async Task<TResponse> ReadAsAsync<TResponse>(this HttpContent content) where TResponse : class
@@ -46,13 +42,9 @@ namespace Unity.Licensing.Client.Services
                 return default(TResponse);
             }
 
-            var currentSettings = k_JsonSettings;
-
             string responseText = await content.ReadAsStringAsync();
 
-            var response = JsonConvert.DeserializeObject<TResponse>(responseText, currentSettings);
-
-            return response;
+            return JsonConvert.DeserializeObject<TResponse>(responseText, k_JsonSettings);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Unity.Licensing.Client.Services
 {
     public interface ILicensingOrchestrator : IDisposable
     {
-        public ILicensingService m_LicensingService { get; }
+        public ILicensingService LicensingService { get; }
         bool TryInitialize(IEnumerable<string> optionsLicenseFiles, out string errorMessage);
         void OnClientConnected(IPipeContext pipeContext);
         void OnClientHandshakeSuccess(IPipeContext pipeContext);

@@ -76,7 +76,7 @@ namespace Unity.Licensing.Client.Services
             k_Log.Warn("No valid license and no licensing server: server health is transient");
         }
 
-        public void ExecuteOHelpCommand(CommandMessage command, CommandResponse writer)
+        public void ExecuteHelpCommand(CommandMessage command, CommandResponse writer)
         {
             writer.Result = string.Join("\n",
                 "help                            this list",
@@ -102,7 +102,7 @@ namespace Unity.Licensing.Client.Services
                 return writer.ToString();
             }
 
-            var licensingService = m_Orchestrator.m_LicensingService;
+            var licensingService = m_Orchestrator.LicensingService;
             var sessionId = command.SessionId ?? licensingService.GenerateSessionId().ToString();
             using (var licenseStream = await licensingService.ActivateLicenseSession(command.OrgId, sessionId).ConfigureAwait(false))
             {
@@ -131,7 +131,7 @@ namespace Unity.Licensing.Client.Services
 
             var session = "";
             if (command.SessionId != null)
-                session = await m_Orchestrator.m_LicensingService.DestroyLicenseSession(command.SessionId).ConfigureAwait(false) == null
+                session = await m_Orchestrator.LicensingService.DestroyLicenseSession(command.SessionId).ConfigureAwait(false) == null
                     ? $"destruction of license session {command.SessionId} refused by the licensing server; "
                     : $"license session {command.SessionId} destroyed; ";
 
@@ -186,7 +186,7 @@ namespace Unity.Licensing.Client.Services
         {
             var tokens = LicenseFilesMapper.MapLicenseFilesToResult(PathProviderUtility.DefaultLicenseFilePaths, ServiceLocator.GetService<ILicensePublicKeyCertificateStore>())
                 .Licenses.Select(license => license.LeaseToken).Where(token => !string.IsNullOrEmpty(token)).Distinct().ToList();
-            var lines = tokens.Select(token => $"{token}: {(m_Orchestrator.m_LicensingService.ReleaseFloatingLease(token).GetAwaiter().GetResult() ? "released" : "release refused")}").ToList();
+            var lines = tokens.Select(token => $"{token}: {(m_Orchestrator.LicensingService.ReleaseFloatingLease(token).GetAwaiter().GetResult() ? "released" : "release refused")}").ToList();
             if (tokens.Count > 0)
                 m_Orchestrator.TryUpdateResolver(out _);
             writer.Result = lines.Count == 0 ? "no floating seats to release" : string.Join("\n", lines);

@@ -20,6 +20,7 @@ using Unity.Licensing.Client.Services.Licensing;
 using Unity.Licensing.Client.Services.Replication;
 using Unity.Licensing.EntitlementResolver;
 using Unity.Licensing.EntitlementResolver.License;
+using Unity.Licensing.Server.Shared.Contracts;
 
 namespace Unity.Licensing.Client.Services
 {
@@ -33,7 +34,7 @@ namespace Unity.Licensing.Client.Services
         /// </summary>
         private static readonly object k_ResolverLock = new object();
 
-        public ILicensingService m_LicensingService { get; }
+        public ILicensingService LicensingService { get; }
 
         /// <summary>
         /// Patterns of the pipe's text commands (and names of their replies).
@@ -99,15 +100,15 @@ namespace Unity.Licensing.Client.Services
         /// </summary>
         private class TrackedLease
         {
-            public TrackedLease(Server.Shared.Contracts.LicenseLease lease)
+            public TrackedLease(LicenseLease lease)
             {
                 Lease = lease;
                 TrackingState = lease.State;
             }
 
-            public Server.Shared.Contracts.LicenseLease Lease { get; }
+            public LicenseLease Lease { get; }
 
-            public Server.Shared.Contracts.LicenseLeaseState TrackingState { get; set; }
+            public LicenseLeaseState TrackingState { get; set; }
 
             /// <summary>
             /// Renewal timer; stays null for a lease that was inactive when it was tracked.
@@ -118,12 +119,12 @@ namespace Unity.Licensing.Client.Services
             /// Only new_acquisition and renew count as active, so a lease in error or returned
             /// state no longer satisfies EnsureLicense or the resolver's lease check.
             /// </summary>
-            public bool IsActive => TrackingState == Server.Shared.Contracts.LicenseLeaseState.new_acquisition || TrackingState == Server.Shared.Contracts.LicenseLeaseState.renew;
+            public bool IsActive => TrackingState == LicenseLeaseState.new_acquisition || TrackingState == LicenseLeaseState.renew;
         }
 
         public LicensingOrchestrator(ILicensingService licensingService, IReplicationService replicationService, StatefulEntitlementResolver resolverContainer, ILicensePublicKeyCertificateStore publicKeyCertificateStore)
         {
-            m_LicensingService = licensingService ?? throw new ArgumentNullException(nameof(licensingService));
+            LicensingService = licensingService ?? throw new ArgumentNullException(nameof(licensingService));
             m_ReplicationService = replicationService ?? throw new ArgumentNullException(nameof(replicationService));
             m_ResolverContainer = resolverContainer ?? throw new ArgumentNullException(nameof(resolverContainer));
             m_PublicKeyCertificateStore = publicKeyCertificateStore;
@@ -151,7 +152,7 @@ namespace Unity.Licensing.Client.Services
             {
                 m_LicenseFileSource = () => PathProviderUtility.DefaultLicenseFilePaths;
 
-                var licensingServiceInitialized = m_LicensingService.TryInitialize(out errorMessage);
+                var licensingServiceInitialized = LicensingService.TryInitialize(out errorMessage);
                 if (!licensingServiceInitialized)
                 {
                     k_Log.Warn($"Licensing service disabled: {errorMessage}");
@@ -274,7 +275,7 @@ namespace Unity.Licensing.Client.Services
             if (m_RemoteLicensingEnabled && !hasActiveLease)
             {
                 // Try acquire a floating license and replicate it
-                var lease = await m_LicensingService.AcquireFloatingLease();
+                var lease = await LicensingService.AcquireFloatingLease();
 
                 if (lease is null)
                 {
@@ -306,7 +307,7 @@ namespace Unity.Licensing.Client.Services
 
         internal void UpdateResolver()
         {
-            TryUpdateResolver(out var _);
+            TryUpdateResolver(out _);
         }
 
         /// <summary>
@@ -372,18 +373,18 @@ namespace Unity.Licensing.Client.Services
             // If this token is later acquired, GetOrTrackLease keeps this Lease object, so the
             // renewal is computed from DateTime.MinValue, giving a due time of zero and an
             // immediate renew.
-            var lease = new Server.Shared.Contracts.LicenseLease(Server.Shared.Contracts.LicenseLeaseState.returned, leaseToken, nextRenew ?? DateTime.MinValue);
+            var lease = new LicenseLease(LicenseLeaseState.returned, leaseToken, nextRenew ?? DateTime.MinValue);
             return GetOrTrackLease(lease);
         }
 
-        private TrackedLease GetOrTrackLease(Server.Shared.Contracts.LicenseLease lease)
+        private TrackedLease GetOrTrackLease(LicenseLease lease)
         {
             var leaseToken = lease.LeaseToken;
             if (m_TrackedLeasesByToken.TryGetValue(leaseToken, out var trackedLease))
             {
                 // Only a returned-to-active transition is applied; a lease already tracked as
                 // active or errored is left unchanged, so no second scheduler is created for it.
-                if (trackedLease.TrackingState == Server.Shared.Contracts.LicenseLeaseState.returned && lease.State != Server.Shared.Contracts.LicenseLeaseState.returned)
+                if (trackedLease.TrackingState == LicenseLeaseState.returned && lease.State != LicenseLeaseState.returned)
                 {
                     trackedLease.TrackingState = lease.State;
                     ScheduleRenew(trackedLease);
@@ -441,18 +442,18 @@ namespace Unity.Licensing.Client.Services
         /// </summary>
         private async Task<TimeSpan> RenewLease(TrackedLease trackedLease)
         {
-            var lease = await m_LicensingService.RenewFloatingLease(trackedLease.Lease.LeaseToken);
+            var lease = await LicensingService.RenewFloatingLease(trackedLease.Lease.LeaseToken);
 
             // A null response counts as an error and is retried in one minute.
-            trackedLease.TrackingState = lease?.State ?? Server.Shared.Contracts.LicenseLeaseState.error;
+            trackedLease.TrackingState = lease?.State ?? LicenseLeaseState.error;
 
             switch (trackedLease.TrackingState)
             {
-                case Server.Shared.Contracts.LicenseLeaseState.error: return TimeSpan.FromMinutes(1.0);
-                case Server.Shared.Contracts.LicenseLeaseState.new_acquisition:
-                case Server.Shared.Contracts.LicenseLeaseState.renew:
+                case LicenseLeaseState.error: return TimeSpan.FromMinutes(1.0);
+                case LicenseLeaseState.new_acquisition:
+                case LicenseLeaseState.renew:
                     return ComputeNextRenewTime(lease.ExpirationTime);
-                case Server.Shared.Contracts.LicenseLeaseState.returned:
+                case LicenseLeaseState.returned:
                     // A return on the server side runs EnsureLicense, which acquires a new lease
                     // if no other tracked lease is active, and this lease's timer stops.
                     await EnsureLicense();
@@ -474,7 +475,7 @@ namespace Unity.Licensing.Client.Services
             foreach (var trackedLease in m_TrackedLeasesByToken.Values)
             {
                 trackedLease.Scheduler?.Dispose();
-                if (trackedLease.TrackingState != Server.Shared.Contracts.LicenseLeaseState.returned)
+                if (trackedLease.TrackingState != LicenseLeaseState.returned)
                 {
                     tasks.Add(ReturnLease(trackedLease));
                 }
@@ -493,14 +494,14 @@ namespace Unity.Licensing.Client.Services
         private async Task ReturnLease(TrackedLease trackedLease)
         {
             var leaseToken = trackedLease.Lease.LeaseToken;
-            if (await m_LicensingService.ReleaseFloatingLease(leaseToken))
+            if (await LicensingService.ReleaseFloatingLease(leaseToken))
             {
-                trackedLease.TrackingState = Server.Shared.Contracts.LicenseLeaseState.returned;
+                trackedLease.TrackingState = LicenseLeaseState.returned;
                 k_Log.Info($"Successfully returned floating license lease {leaseToken} to server");
             }
             else
             {
-                trackedLease.TrackingState = Server.Shared.Contracts.LicenseLeaseState.error;
+                trackedLease.TrackingState = LicenseLeaseState.error;
                 k_Log.Error($"An error occured while returning floating license lease {leaseToken} to server");
             }
 
@@ -532,7 +533,7 @@ namespace Unity.Licensing.Client.Services
             lock (k_ResolverLock)
             {
                 ReturnActiveLeases();
-                m_LicensingService?.Dispose();
+                LicensingService?.Dispose();
             }
         }
     }

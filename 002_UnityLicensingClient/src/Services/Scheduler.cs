@@ -66,9 +66,7 @@ namespace Unity.Licensing.Client.Services
         {
             try
             {
-                var returnDueTime = await m_Ticker();
-
-                return returnDueTime;
+                return await m_Ticker();
             }
             catch (Exception e)
             {

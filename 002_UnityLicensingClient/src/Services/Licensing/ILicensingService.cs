@@ -13,7 +13,7 @@ namespace Unity.Licensing.Client.Services.Licensing
     {
         bool TryInitialize(out string errorMessage);
         Task<LicenseLease> AcquireFloatingLease();
-        Task<Boolean> ReleaseFloatingLease(string leaseToken);
+        Task<bool> ReleaseFloatingLease(string leaseToken);
         Task<LicenseLease> RenewFloatingLease(string leaseToken);
         /// <summary>
         /// Activation yields a Stream and destruction a string, both keyed by session id text,

@@ -72,7 +72,7 @@ namespace Unity.Licensing.Client.Services.Package
                 }
             }
 
-            if (m_Config.TryGetPackageAccessControlListUrl(out var _))
+            if (m_Config.TryGetPackageAccessControlListUrl(out _))
             {
                 return true;
             }

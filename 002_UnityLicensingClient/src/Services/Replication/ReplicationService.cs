@@ -39,11 +39,11 @@ namespace Unity.Licensing.Client.Services.Replication
         /// <summary>
         /// Initialize a replication service with an optional HTTP message handler.
         /// </summary>
-        /// <param name="sc">Replication service configuration</param>
+        /// <param name="configuration">Replication service configuration</param>
         /// <param name="httpMessageHandler">The inner http message handler used for the http client. Mainly used for dependency injection and unit testing</param>
-        public ReplicationService(ReplicationServiceConfiguration sc, HttpMessageHandler httpMessageHandler = null)
+        public ReplicationService(ReplicationServiceConfiguration configuration, HttpMessageHandler httpMessageHandler = null)
         {
-            m_ReplicationConfiguration = sc;
+            m_ReplicationConfiguration = configuration;
             // The logging handler wraps the supplied or default handler, so every sync request is
             // logged under this type's name.
             m_HttpClient = new HttpClient(new LoggingHttpHandler<ReplicationService>(httpMessageHandler ?? new HttpClientHandler()));
