@@ -354,7 +354,7 @@ namespace Unity.Licensing.Client.Configuration
             // not needed when changing periods to -1,-1
             // however it is what the documentation suggests
             // the stop operation is
-            m_PeriodicPollingTimer?.Change(-1, -1);
+            m_PeriodicPollingTimer?.Change(Timeout.Infinite, Timeout.Infinite);
             m_PeriodicPollingTimer?.Dispose();
         }
 
