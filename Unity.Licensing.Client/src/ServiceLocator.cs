@@ -22,7 +22,7 @@ namespace Unity.Licensing.Client
             // Registering the same interface again replaces the entry with a new Lazy, so later
             // lookups get a fresh instance from the new factory. By default, Lazy runs each
             // factory at most once, even when first accessed concurrently.
-            k_SingletonRegistry.AddOrUpdate(typeof(TInt), k => new Lazy<object>(() => lazyFactory()), (type, existing) => new Lazy<object>(() => lazyFactory()));
+            k_SingletonRegistry.AddOrUpdate(typeof(TInt), type => new Lazy<object>(() => lazyFactory()), (type, existing) => new Lazy<object>(() => lazyFactory()));
         }
 
         /// <summary>
